@@ -147,14 +147,17 @@ namespace miritra
             try
             {
                 fuente = @"""" + AppDomain.CurrentDomain.BaseDirectory + @"..\app\bratavex.zip" + @"""";
-                proc.FileName = @"""" + AppDomain.CurrentDomain.BaseDirectory + @"7za.exe" + @"""";
+                proc.FileName = AppDomain.CurrentDomain.BaseDirectory + @"7za.exe";
                 destino = @"""" + AppDomain.CurrentDomain.BaseDirectory + @"..\app" + @"""";
                 proc.Arguments = "x " + fuente + " -y -o" + destino;
                 Process exec = Process.Start(proc);
                 exec.WaitForExit();
                 if (System.IO.File.Exists(AppDomain.CurrentDomain.BaseDirectory + @"..\app\BrataVex.resources.dll"))
+                {
+                    System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory + @"..\app\en\BrataVex.resources.dll");
                     System.IO.File.Move(AppDomain.CurrentDomain.BaseDirectory + @"..\app\BrataVex.resources.dll",
-                        AppDomain.CurrentDomain.BaseDirectory + @"..\app\en\");
+                        AppDomain.CurrentDomain.BaseDirectory + @"..\app\en\BrataVex.resources.dll");
+                }
             }
             catch (Exception ex)
             {
@@ -256,7 +259,6 @@ namespace miritra
         private void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             progressBar1.Value = e.ProgressPercentage;
-            Application.DoEvents();
         }
 
 

@@ -70,6 +70,22 @@ namespace miritra.Tests
             Chmod(exe);
         }
 
+        // Has the server offer numero.txt = version and a package.zip built with 7za.
+        void Offer(int version)
+        {
+            File.WriteAllText(Path.Combine(Server, "numero.txt"), version + "\n");
+            string package = Path.Combine(root, "package");
+            Directory.CreateDirectory(Path.Combine(package, "en"));
+            WriteApp(package);
+            File.WriteAllText(Path.Combine(package, "BrataVex.resources.dll"), version.ToString());
+            File.WriteAllText(Path.Combine(package, "en", "readme.txt"), "en");
+            File.Delete(Path.Combine(Server, "package.zip"));
+            Process zip = Start("7za", "a -tzip \"" + Path.Combine(Server, "package.zip") + "\" .", false, package);
+            zip.StandardError.ReadToEnd();
+            zip.WaitForExit();
+            Directory.Delete(package, true);
+        }
+
         // Runs the launcher until it exits by itself; returns what the server logged.
         string RunLauncher()
         {
@@ -111,6 +127,39 @@ namespace miritra.Tests
             Assert.Equal("20150623_1739", Read("version_installer.txt"));
             Assert.Contains("POST /soft/numero.txt", log);
             Assert.DoesNotContain("package.zip", log);
+        }
+
+        void AssertInstalled(int version)
+        {
+            Assert.Equal(version.ToString(), Read("en", "BrataVex.resources.dll"));
+            Assert.False(File.Exists(Path.Combine(App, "BrataVex.resources.dll")));
+            Assert.True(File.Exists(Path.Combine(App, "en", "readme.txt")));
+            Assert.False(File.Exists(Path.Combine(root, "launcher", "miritra.log")), "miritra.log was written");
+        }
+
+        [Fact]
+        public void NewVersionIsInstalledThenReplacedByTheNext()
+        {
+            File.WriteAllText(Path.Combine(App, "numero.txt"), "3");
+            Offer(7);
+            Assert.Contains("GET /soft/package.zip", RunLauncher());
+            Assert.Equal("7", Read("numero.txt"));
+            AssertInstalled(7);
+
+            Offer(8);
+            Assert.Contains("GET /soft/package.zip", RunLauncher());
+            Assert.Equal("8", Read("numero.txt"));
+            AssertInstalled(8);
+        }
+
+        [Fact]
+        public void LocalVersionThatIsNotANumberIsResetAndThePackageInstalled()
+        {
+            File.WriteAllText(Path.Combine(App, "numero.txt"), "x");
+            Offer(7);
+            RunLauncher();
+            Assert.Equal("0", Read("numero.txt"));
+            AssertInstalled(7);
         }
     }
 }
