@@ -242,9 +242,8 @@ namespace miritra
                 Console.WriteLine("Decompressing {0} to {1}.", sourceFile.Name,
                     destFile.Name);
 
-                bytesRead = input.Read(buffer, 0, buffer.Length);
-
-                destFile.Write(buffer, 0, bytesRead);
+                while ((bytesRead = input.Read(buffer, 0, buffer.Length)) > 0)
+                    destFile.Write(buffer, 0, bytesRead);
             }
 
             sourceFile.Close();
