@@ -11,8 +11,9 @@ folder = os.path.abspath(sys.argv[1])
 class Handler(http.server.BaseHTTPRequestHandler):
     def do_GET(self):
         name = self.path.split('?')[0]
-        path = os.path.join(folder, name[len('/soft/'):])
-        if not name.startswith('/soft/') or '/' in name[len('/soft/'):] or not os.path.isfile(path):
+        file = name[len('/soft/'):]
+        path = os.path.join(folder, file)
+        if not name.startswith('/soft/') or '/' in file or not os.path.isfile(path):
             self.send_error(404)
             return
         with open(path, 'rb') as f:

@@ -57,17 +57,12 @@ namespace miritra.Tests
             return Process.Start(info);
         }
 
-        static void Chmod(string path)
-        {
-            Start("chmod", "+x \"" + path + "\"", false).WaitForExit();
-        }
-
         // Writes an app that records that it ran, in folder.
         static void WriteApp(string folder)
         {
             string exe = Path.Combine(folder, "bratavex.exe");
             File.WriteAllText(exe, "#!/bin/sh\necho ran >> ran.txt\n");
-            Chmod(exe);
+            Start("chmod", "+x \"" + exe + "\"", false).WaitForExit();
         }
 
         // Has the server offer numero.txt = version and a package.zip built with 7za.
