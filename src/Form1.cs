@@ -27,7 +27,7 @@ namespace miritra
 
         private void Form1_Load(object sender, EventArgs e)
         {
-            System.IO.File.AppendAllText(AppDomain.CurrentDomain.BaseDirectory + @"..\app\version_installer.txt", "20150623_1739");
+            System.IO.File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + @"..\app\version_installer.txt", "20150623_1739");
             if (language == "es")
                 pictureBox1.Image = Image.FromFile(AppDomain.CurrentDomain.BaseDirectory + @"1.png");
 
@@ -196,8 +196,16 @@ namespace miritra
 
                 Application.DoEvents();
                 Application.DoEvents();
-                System.IO.File.WriteAllBytes(AppDomain.CurrentDomain.BaseDirectory + @"..\app\bratavex.zip", e.Result);
-                MyExtract();
+                if (e.Error == null)
+                {
+                    System.IO.File.WriteAllBytes(AppDomain.CurrentDomain.BaseDirectory + @"..\app\bratavex.zip", e.Result);
+                    MyExtract();
+                }
+                else
+                {
+                    System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory + @"..\app\numero.txt");
+                    System.IO.File.AppendAllText(AppDomain.CurrentDomain.BaseDirectory + @"miritra.log", "[ERROR start 4] - " + System.DateTime.Now.ToString() + " - " + e.Error.Message + "\r\n");
+                }
                 Finish();
             }
         }
@@ -236,6 +244,7 @@ namespace miritra
 
             byte[] buffer = new byte[4096];
             int bytesRead;
+            using (destFile)
             using (GZipStream input = new GZipStream(sourceFile,
                 CompressionMode.Decompress, false))
             {

@@ -148,6 +148,17 @@ namespace miritra.Tests
         }
 
         [Fact]
+        public void PackageThatFailsToDownloadIsLoggedAndTriedAgainAtTheNextStart()
+        {
+            File.WriteAllText(Path.Combine(App, "numero.txt"), "3");
+            File.WriteAllText(Path.Combine(Server, "numero.txt"), "7\n");
+            WriteApp(App);
+            Assert.Contains("GET /soft/package.zip", RunLauncher());
+            Assert.False(File.Exists(Path.Combine(App, "numero.txt")));
+            Assert.Contains("[ERROR start 4]", File.ReadAllText(Path.Combine(root, "launcher", "miritra.log")));
+        }
+
+        [Fact]
         public void LocalVersionThatIsNotANumberIsResetAndThePackageInstalled()
         {
             File.WriteAllText(Path.Combine(App, "numero.txt"), "x");
